@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 // Turns into a double-clickable DerinCraft.exe. The jar and game icon ride in
@@ -103,7 +104,7 @@ internal static class Program {
         if (javaw != null) return javaw;
 
         // JAVA_HOME can be missing. Walk the usual install spots, and among
-        // several installs take the one whose folder name sorts last.
+        // several installs take the one whose folder name holds the newest version.
         foreach (string roots in new[] {
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)
@@ -138,17 +139,30 @@ internal static class Program {
         return File.Exists(javaw) ? javaw : null;
     }
 
-    // javaw.exe of the last-sorting folder name in a folder full of JDKs and JREs.
+    // javaw.exe of the newest folder name in a folder full of JDKs and JREs.
     private static string NewestJavaw(string parent, string pattern) {
         if (!Directory.Exists(parent)) return null;
         string[] homes = Directory.GetDirectories(parent, pattern);
-        // Names compare as text, not as numbers, so "jdk-21.0.2" sorts after "jdk-17.0.10".
-        Array.Sort(homes);
+        // Names compare by the numbers in them, so "jdk-21" sorts after "jdk-17.0.10" and
+        // after Java 8's "jre1.8.0_391", whatever the letters before them.
+        Array.Sort(homes, CompareVersions);
         // Walk back from the last name, skipping folders that hold no bin\javaw.exe.
         for (int i = homes.Length - 1; i >= 0; i--) {
             string javaw = Path.Combine(homes[i], "bin", "javaw.exe");
             if (File.Exists(javaw)) return javaw;
         }
         return null;
+    }
+
+    // Orders Java homes by the numbers in their folder names, one number at a time; names
+    // with the same numbers keep their text order.
+    private static int CompareVersions(string a, string b) {
+        MatchCollection x = Regex.Matches(Path.GetFileName(a), "[0-9]+");
+        MatchCollection y = Regex.Matches(Path.GetFileName(b), "[0-9]+");
+        for (int i = 0; i < x.Count && i < y.Count; i++) {
+            int c = long.Parse(x[i].Value).CompareTo(long.Parse(y[i].Value));
+            if (c != 0) return c;
+        }
+        return x.Count != y.Count ? x.Count.CompareTo(y.Count) : string.Compare(a, b);
     }
 }

@@ -101,13 +101,17 @@ public class LauncherTests : IDisposable {
     }
 
     [Fact]
-    public void NewestJavawTakesTheLastSortingHomeThatHoldsJavaw() {
+    public void NewestJavawTakesTheNewestHomeThatHoldsJavaw() {
         Javaw("Microsoft/jdk-17.0.10", true);
         string newest = Javaw("Microsoft/jdk-21.0.2", true);
         Javaw("Microsoft/jdk-22", false);
         Javaw("Microsoft/zulu-99", true);
         Assert.Equal(newest, Call("NewestJavaw", Path.Combine(temp, "Microsoft"), "jdk*"));
         Assert.Null(Call("NewestJavaw", Path.Combine(temp, "Java"), "*"));
+        // Java 8's "jre1.8.0_391" sorts after "jdk-21" as text, but is the older Java.
+        Javaw("Java/jre1.8.0_391", true);
+        string java21 = Javaw("Java/jdk-21", true);
+        Assert.Equal(java21, Call("NewestJavaw", Path.Combine(temp, "Java"), "*"));
     }
 
     [Fact]
