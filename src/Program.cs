@@ -105,19 +105,19 @@ internal static class Program {
 
         // JAVA_HOME can be missing. Walk the usual install spots, and among
         // several installs take the one whose folder name holds the newest version.
-        foreach (string roots in new[] {
+        foreach (string root in new[] {
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)
         }) {
             // GetFolderPath gives an empty string for a folder this machine lacks.
-            if (string.IsNullOrEmpty(roots)) continue;
+            if (string.IsNullOrEmpty(root)) continue;
             // Vendors are tried in this order, and the first vendor folder with a usable home wins
             // even if another vendor holds a newer Java.
-            javaw = NewestJavaw(Path.Combine(roots, "Microsoft"), "jdk*");
+            javaw = NewestJavaw(Path.Combine(root, "Microsoft"), "jdk*");
             if (javaw != null) return javaw;
-            javaw = NewestJavaw(Path.Combine(roots, "Java"), "*");
+            javaw = NewestJavaw(Path.Combine(root, "Java"), "*");
             if (javaw != null) return javaw;
-            javaw = NewestJavaw(Path.Combine(roots, "Eclipse Adoptium"), "*");
+            javaw = NewestJavaw(Path.Combine(root, "Eclipse Adoptium"), "*");
             if (javaw != null) return javaw;
         }
 
